@@ -32,17 +32,18 @@ namespace ChatWPF.Tests
         {
             Utility.ListUdp = new UdpClient(4200);
             Utility.AvviaListenerUdp(Azione);
-            using (var peer = new UdpClient())
-            {
-                foreach (var testo in new[] { "NUOVO|Zoë Müller", "RISPOSTA|José" })
-                {
-                    byte[] dati = Encoding.UTF8.GetBytes(testo);
-                    peer.Send(dati, dati.Length, new IPEndPoint(IPAddress.Loopback, 4200));
-                }
-            }
+            var attesi = new[] { "NUOVO|Zoë Müller", "RISPOSTA|José" };
             try
             {
-                VerificaRicevuti("NUOVO|Zoë Müller", "RISPOSTA|José");
+                using (var peer = new UdpClient())
+                {
+                    foreach (var testo in attesi)
+                    {
+                        byte[] dati = Encoding.UTF8.GetBytes(testo);
+                        peer.Send(dati, dati.Length, new IPEndPoint(IPAddress.Loopback, 4200));
+                    }
+                }
+                VerificaRicevuti(attesi);
             }
             finally
             {
