@@ -95,10 +95,11 @@ namespace ChatWPF
 
         /// <summary>
         /// Messages are "COMMAND|name" with the command case-insensitive; a missing name becomes an
-        /// empty string and unknown commands are ignored.
+        /// empty string and unknown commands are ignored, as are this instance's own broadcasts.
         /// </summary>
         void ElaboraDatiRicevutiUdp(IPEndPoint hostRemoto, string messaggio)
         {
+            if (hostRemoto.Address.Equals(Utility.IndirizzoLocale)) return;
             string[] dati = messaggio.Split('|');
             string comando = dati.Length > 0 ? dati[0].ToUpper() : "";
             string utente = dati.Length > 1 ? dati[1] : "";

@@ -126,6 +126,10 @@ namespace ChatWPF
                         azione(indirizzo, messaggio);
                     }
                 }
+                catch (Exception ex) when (ex is System.IO.IOException || ex is SocketException)
+                {
+                    // A sender that resets the connection mid-message loses that message; listening goes on.
+                }
                 catch (ObjectDisposedException)
                 {
                     finito = true;
@@ -173,6 +177,8 @@ namespace ChatWPF
             {
                 using (var Sender = new UdpClient())
                 {
+                    // Presence messages go to the subnet broadcast address, which needs this permission.
+                    Sender.EnableBroadcast = true;
                     byte[] buffer =  Encoding.UTF8.GetBytes(messaggio);
                     // The destination port is the same fixed port every instance listens on.
                     Sender.Send(buffer, buffer.Length, new IPEndPoint(destinatario, portaServer));

@@ -60,6 +60,13 @@ namespace ChatWPF.Tests
             var attesi = new[] { "Perché è già così? àèìòù", "Città, caffè e però" };
             try
             {
+                // A peer that resets its connection mid-message is dropped, and the loop goes on.
+                using (var peer = new TcpClient())
+                {
+                    peer.Connect(IPAddress.Loopback, 4200);
+                    peer.GetStream().Write(Encoding.UTF8.GetBytes("Interrotto"), 0, 5);
+                    peer.LingerState = new LingerOption(true, 0);
+                }
                 foreach (var testo in attesi)
                 {
                     using (var peer = new TcpClient())
