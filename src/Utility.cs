@@ -122,7 +122,7 @@ namespace ChatWPF
                         } while (letti > 0);
                         // Passiamo all'azione l'indirizzo del mittente e il messaggio ricevuto
                         IPEndPoint indirizzo = (IPEndPoint)client.Client.RemoteEndPoint;
-                        string messaggio = System.Text.UTF8Encoding.UTF8.GetString(buffer, 0, totLetti);
+                        string messaggio = Encoding.UTF8.GetString(buffer, 0, totLetti);
                         azione(indirizzo, messaggio);
                     }
                 }
